@@ -40,7 +40,7 @@ namespace MiviVan
             SortInventory.Bind(Config);
             SalvagingSkill.Register();
 
-            // The Harmony id is the plugin GUID, so UnpatchSelf in OnDestroy removes only this
+            // The Harmony id is the plugin GUID, so UnpatchAll(PluginGuid) in OnDestroy removes only this
             // mod's patches.
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();
@@ -56,7 +56,7 @@ namespace MiviVan
         {
             // Null when the mod is switched off, since Awake returns before creating the Harmony
             // instance.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 

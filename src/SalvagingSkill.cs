@@ -16,7 +16,7 @@ namespace MiviVan
         /// The skill type used everywhere below comes from registering a skill under this
         /// identifier.
         /// </summary>
-        public const string Identifier = Plugin.Guid + ".Salvaging";
+        public const string Identifier = Plugin.PluginGuid + ".Salvaging";
         public static Skills.SkillType Type;
         public static bool Registered;
 

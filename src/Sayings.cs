@@ -242,7 +242,7 @@ namespace MiviVan
 
         private static string FilePath
         {
-            get { return Path.Combine(Paths.ConfigPath, Plugin.Guid + ".sayings.txt"); }
+            get { return Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".sayings.txt"); }
         }
 
         private static void LoadCustom()

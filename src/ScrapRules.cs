@@ -8,6 +8,16 @@ using static ItemDrop.ItemData;
 
 namespace MiviVan
 {
+    // What a Salvage tab entry does with its item: nothing, salvage by recipe, scrap, or convert a
+    // head or log.
+    internal enum EntryMode
+    {
+        None,
+        Salvage,
+        Scrap,
+        Head
+    }
+
     // Lets the Salvage tab offer "Scrap": destroying one item for nothing back.
     internal static class ScrapRules
     {
