@@ -59,9 +59,10 @@ public static class World
         return recipe;
     }
 
-    public static ItemDrop.ItemData Give(string prefab, int stack = 1, int quality = 1)
+    // Into the given cell, or the first free one when none is given.
+    public static ItemDrop.ItemData Give(string prefab, int stack = 1, int quality = 1, int x = -1, int y = -1)
     {
-        return Player.GetInventory().AddItem(prefab, stack, quality, 0, Player.GetPlayerID(), Player.GetPlayerName(), new Vector2i(-1, -1));
+        return Player.GetInventory().AddItem(prefab, stack, quality, 0, Player.GetPlayerID(), Player.GetPlayerName(), new Vector2i(x, y));
     }
 
     public static void Start()
@@ -81,10 +82,10 @@ public static class World
         Recipe(Item("SwordBronze", "Bronze sword", ItemType.OneHandedWeapon, 1, 4), Forge, ("Wood", 2, 0), ("Bronze", 8, 4), ("LeatherScraps", 2, 1));
         Player = new GameObject("Player").AddComponent<Player>();
         Player.SetCraftingStation(UnityEngine.Object.Instantiate(Workbench));
-        Give("Wood", 20);
-        Give("AxeFlint");
-        Give("ArmorLeatherChest", 1, 2);
-        Give("TrophyBoar", 3);
+        Give("Wood", 20, 1, 0, 1);
+        Give("AxeFlint", 1, 1, 1, 1);
+        Give("ArmorLeatherChest", 1, 2, 2, 1);
+        Give("TrophyBoar", 3, 1, 3, 1);
         new GameObject("Hud").AddComponent<MessageHud>();
         Gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
         Console = new GameObject("Console").AddComponent<Terminal>();

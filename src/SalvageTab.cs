@@ -25,7 +25,7 @@ namespace MiviVan
         private static readonly MethodInfo UpdateCraftingPanelM =
             AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel", new[] { typeof(bool) });
 
-        private static readonly MethodInfo AddRecipeToListM =
+        internal static readonly MethodInfo AddRecipeToListM =
             AccessTools.Method(typeof(InventoryGui), "AddRecipeToList");
 
         // Where an item sits, as seen by the salvage tab.
@@ -447,7 +447,7 @@ namespace MiviVan
                 msg.Append("\n+" + line.Amount + " ").Append(Localization.instance.Localize(shown));
             }
 
-            player.Message(MessageHud.MessageType.Center, "Salvaged " + salvagedName + (msg.Length > 0 ? msg.ToString() : "\nnothing came back"));
+            player.Message(MessageHud.MessageType.Center, "Salvaged " + salvagedName + "\n" + Sayings.For(up) + (msg.Length > 0 ? msg.ToString() : "\nnothing came back"));
 
             // The skill gain happens after the items are handed over, and even when nothing came
             // back.

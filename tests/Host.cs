@@ -20,6 +20,7 @@ public abstract class HostTest : IDisposable
     protected HostTest()
     {
         Console.SetOut(Log);
+        BepInEx.Paths.SetRoot(Root);
         ResetPlugin();
     }
 

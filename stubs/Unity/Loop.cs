@@ -9,7 +9,7 @@ namespace UnityEngine
         public static int frameCount;
     }
 
-    // Host side: the test or tool calls Frame where Unity would run a frame.
+    // Host side: the test or tool calls Frame where Unity would run a frame (Update, then LateUpdate).
     public static class EngineLoop
     {
         public static void Frame(float deltaTime = 0.02f)
@@ -17,14 +17,21 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.frameCount++;
+            Run("Update");
+            Run("LateUpdate");
+            Input.EndFrame();
+        }
+
+        // Calls the method on each live, enabled MonoBehaviour whose object is active.
+        private static void Run(string method)
+        {
             foreach (MonoBehaviour b in Object.Live.OfType<MonoBehaviour>().ToArray())
             {
                 if (b.enabled && !b.destroyed && b.gameObject.activeInHierarchy)
                 {
-                    b.Call("Update");
+                    b.Call(method);
                 }
             }
-            Input.EndFrame();
         }
     }
 }

@@ -57,7 +57,7 @@ public class InventoryGui : MonoBehaviour
     private Container m_currentContainer;
     private ItemDrop.ItemData m_dragItem;
     private readonly List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
-    private RecipeDataPair m_selectedRecipe;
+    internal RecipeDataPair m_selectedRecipe;
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
     private bool m_multiCrafting;
