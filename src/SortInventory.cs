@@ -193,7 +193,7 @@ namespace MiviVan
                     if (ExtraSlotsLoaded && (bool)_esIsSlot.Invoke(null, new object[] { c })) continue;
                     if (inv.GetItemAt(x, y) == null) { cell = c; return true; }
                 }
-            return true;
+            return false;
         }
 
         /// <summary>
