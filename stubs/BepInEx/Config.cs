@@ -316,8 +316,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => _modifiers ?? new KeyCode[0];
 
         public bool IsDown() => Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
 
         // For example "S + LeftControl": the main key, then the modifiers.
         public string Serialize() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

@@ -19,27 +19,23 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         // Host side: presses or releases a key; a change marks it down or up for this frame.
         public static void SetKey(KeyCode key, bool held)
         {
             if (held ? Held.Add(key) : Held.Remove(key))
             {
-                (held ? Down : Up).Add(key);
+                if (held) Down.Add(key);
             }
         }
 
         internal static void EndFrame()
         {
             Down.Clear();
-            Up.Clear();
         }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
@@ -34,7 +33,6 @@ namespace UnityEngine
             }
         }
 
-        public Transform GetChild(int index) => children[index];
 
         public Transform Find(string name) => children.Find(c => c.name == name);
 

@@ -12,9 +12,7 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
-        public int GetListenerCount() => _listeners.Count;
 
         public void Invoke()
         {
@@ -35,11 +33,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler
     {
         void OnPointerDown(PointerEventData eventData);
-    }
-
-    public interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
     }
 
     public interface IPointerClickHandler : IEventSystemHandler
@@ -92,11 +85,6 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         public string text;
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite;
     }
 
     public class Selectable : MonoBehaviour

@@ -272,8 +272,6 @@ public static class ZInput
     private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
         { "JoyButtonA", KeyCode.JoystickButton0 },
-        { "JoyButtonB", KeyCode.JoystickButton1 },
-        { "JoyLStick", KeyCode.JoystickButton8 },
         { "JoyRStick", KeyCode.JoystickButton9 },
     };
 
