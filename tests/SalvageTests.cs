@@ -286,6 +286,8 @@ public class SalvageTests : HostTest
         Assert.Equal(0, Count("Bronze"));
         Assert.Equal(8, Count("BronzeScrap"));
         Assert.Contains("\n+8 Bronze scrap", Message);
+        // With no scrap item of its kind in the game, a bar stays a bar.
+        Assert.Equal("Iron", MetalScrapHook.Resolve("Iron"));
     }
 
     [Fact]
