@@ -42,6 +42,10 @@ public abstract class HostTest : IDisposable
         return string.Join("\n", World.Console.m_chatBuffer.Skip(shown));
     }
 
+    protected static Inventory Bag => World.Player.GetInventory();
+
+    protected static void Click(UnityEngine.UI.Button button) => button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+
     protected static void Frames(int n)
     {
         for (int i = 0; i < n; i++) EngineLoop.Frame(0.1f);

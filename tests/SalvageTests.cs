@@ -16,10 +16,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 public class SalvageTests : HostTest
 {
     private static InventoryGui Gui => World.Gui;
-    private static Inventory Bag => World.Player.GetInventory();
     private static string Message => MessageHud.instance.m_shown.LastOrDefault();
-
-    private static void Click(Button button) => button.OnPointerClick(new PointerEventData(null));
 
     // Opens the inventory at the player's station and presses the Salvage tab.
     private static void OpenSalvage()

@@ -22,8 +22,6 @@ public class SortTests : HostTest
     {
     }
 
-    private static Inventory Bag => World.Player.GetInventory();
-
     // The world with the player's things where the game puts them: on the top row, in the order taken.
     private void Begin(string cfg = "")
     {
@@ -45,8 +43,6 @@ public class SortTests : HostTest
 
     private static Button Button(string tooltip) => World.Gui.GetComponentsInChildren<Button>(true)
         .Single(b => b.GetComponent<UITooltip>() != null && b.GetComponent<UITooltip>().m_text.Contains(tooltip));
-
-    private static void Click(Button b) => b.OnPointerClick(new PointerEventData(null));
 
     // Holds the keys for one frame, then lets them go.
     private static void Press(params KeyCode[] keys)

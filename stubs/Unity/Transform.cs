@@ -33,7 +33,6 @@ namespace UnityEngine
             }
         }
 
-
         public Transform Find(string name) => children.Find(c => c.name == name);
 
         public int GetSiblingIndex() => parent == null ? 0 : parent.children.IndexOf(this);
