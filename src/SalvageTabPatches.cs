@@ -89,10 +89,10 @@ namespace MiviVan
     [HarmonyPatch(typeof(InventoryGui), "UpdateCraftingPanel")]
     internal static class SalvageTab_UpdatePanel
     {
-        private static void Postfix(InventoryGui __instance)
+        private static void Prefix(InventoryGui __instance)
         {
             // Tab visibility and state follow the current station on every refresh of the crafting
-            // panel.
+            // panel, before its list is built.
             SalvageTab.ApplyTabStates(__instance);
         }
     }

@@ -84,12 +84,20 @@ public class SalvageTests : HostTest
         Click(Gui.m_tabUpgrade);
         Assert.False(SalvageTab.Active);
 
-        // A station that does not allow salvage hides the tab and leaves salvage mode.
+        // A station that does not allow salvage hides the tab and leaves salvage mode before the list
+        // is built: the game lists its own tab, and the craft button leaves the Wood as it was.
         Click(tab);
+        Select("Wood");
+        Gui.Hide();
         World.Player.SetCraftingStation(World.Station("piece_cauldron"));
         Gui.Show(null);
         Assert.False(tab.gameObject.activeSelf);
         Assert.False(SalvageTab.Active);
+        Assert.Empty(Entries());
+        Assert.DoesNotContain("Salvage list at piece_cauldron", Log.ToString());
+        Click(Gui.m_craftButton);
+        Frames(21);
+        Assert.Equal(new[] { (20, 1) }, Bag.GetAllItems().Where(i => ScrapRules.PrefabOf(i) == "Wood").Select(i => (i.m_stack, i.m_quality)));
     }
 
     [Fact]
