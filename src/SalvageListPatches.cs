@@ -96,6 +96,9 @@ namespace MiviVan
     [HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
     internal static class SalvageTab_Recipe
     {
+        // The craft button's own hover text, kept while the tab writes its own there.
+        private static string _gameCraftTip;
+
         // A Scrap hold runs the craft bar for HoldSeconds in place of the game's duration; letting go
         // before it ends cancels the hold and the bar.
         private static void Prefix(InventoryGui __instance, out float __state)
@@ -123,6 +126,13 @@ namespace MiviVan
             __instance.m_craftDuration = __state;
             if (!SalvageTab.Active)
             {
+                // Leaving the tab gives the craft button its own hover text back.
+                if (_gameCraftTip != null)
+                {
+                    __instance.m_craftButton.GetComponent<UITooltip>().m_text = _gameCraftTip;
+                    _gameCraftTip = null;
+                }
+
                 return;
             }
 
@@ -194,7 +204,9 @@ namespace MiviVan
                 square.GetComponent<UITooltip>().m_text = SalvageConfig.Big(squares[i][2]);
             }
 
-            gui.m_craftButton.GetComponent<UITooltip>().m_text = SalvageConfig.Big(action);
+            UITooltip tip = gui.m_craftButton.GetComponent<UITooltip>();
+            _gameCraftTip = _gameCraftTip ?? tip.m_text;
+            tip.m_text = SalvageConfig.Big(action);
         }
     }
 }

@@ -164,6 +164,11 @@ public class SalvageTests : HostTest
         Select("Wood");
         Assert.False(Gui.m_recipeRequirementList[0].gameObject.activeSelf);
         Assert.Equal("<size=110%>Hold 1.5 seconds to scrap Wood. Nothing comes back.</size>", Gui.m_craftButton.GetComponent<UITooltip>().m_text);
+
+        // Leaving the tab gives the craft button back the game's own hover text.
+        Click(Gui.m_tabCraft);
+        Frames(1);
+        Assert.Equal("", Gui.m_craftButton.GetComponent<UITooltip>().m_text);
     }
 
     [Fact]
