@@ -169,7 +169,10 @@ namespace MiviVan
                     int min = Mathf.FloorToInt(line.MinAmount);
                     int max = Mathf.CeilToInt(line.MaxAmount);
                     string amount = min == max ? max.ToString() : min + " to " + max;
-                    string shown = Localization.instance.Localize(line.Name);
+                    // The name of what DoSalvage hands back, the forging mod's scrap in place of a bar.
+                    string given = MetalScrapHook.Resolve(line.Ingredient);
+                    string shown = Localization.instance.Localize(given == line.Ingredient ? line.Name
+                        : ObjectDB.instance.GetItemPrefab(given).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
                     squares.Add(new[] { shown, amount + (line.Guaranteed ? "*" : ""),
                         shown + ": " + amount + (line.Guaranteed ? " (at least one is guaranteed)" : "") });
                 }

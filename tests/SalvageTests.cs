@@ -292,6 +292,8 @@ public class SalvageTests : HostTest
         World.Player.SetCraftingStation(Object.Instantiate(World.Forge));
         World.Give("SwordBronze", 1, 1, 4, 1);
         OpenSalvage();
+        Select("SwordBronze");
+        Assert.Equal(new[] { "Bronze scrap", "8*", "<size=110%>Bronze scrap: 8 (at least one is guaranteed)</size>" }, Square(1));
         Craft("SwordBronze");
         Assert.Equal(0, Count("Bronze"));
         Assert.Equal(8, Count("BronzeScrap"));
