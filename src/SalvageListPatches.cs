@@ -33,7 +33,10 @@ namespace MiviVan
 
             string station = SalvageTab.CurrentStationName();
             StringBuilder log = new StringBuilder("Salvage list at " + station + ":");
-            int keep = 0;
+            // The selection stays on its item while it is listed, else moves to the first entry; an item
+            // that has left the inventory (scrapped, salvaged, converted) leaves nothing selected, so the
+            // release click after a Scrap hold finds no recipe.
+            int keep = selected == null || player.GetInventory().ContainsItem(selected) ? 0 : -1;
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
             {
                 Recipe recipe = null;
@@ -58,8 +61,10 @@ namespace MiviVan
                 Plugin.Log.LogInfo(SalvageTab.LastListLog);
             }
 
-            // The selection stays on its item while it is listed, else moves to the first entry.
             gui.Method("SetRecipe", entries.Count == 0 ? -1 : keep, false).GetValue();
+
+            // The list now matches the placement, so the next frame does not build it again.
+            SalvageTab.LastSignature = SalvageTab.PlacementSignature(player);
             return false;
         }
     }

@@ -219,6 +219,12 @@ public class SalvageTests : HostTest
         Hold(16);
         Assert.Equal(0, Count("Wood"));
         Assert.Equal("Scrapped Wood x20", Message);
+
+        // The release click after the hold finds nothing selected, so no other entry is salvaged.
+        Click(Gui.m_craftButton);
+        Frames(21);
+        Assert.Equal(1, Count("AxeFlint"));
+        Assert.Equal("Scrapped Wood x20", Message);
     }
 
     [Fact]
