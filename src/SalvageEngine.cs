@@ -160,7 +160,7 @@ namespace MiviVan
                 o.Lines.Add(line);
 
                 // Always-returned ingredients and full-return items give back exactly
-                // what was invested and are left out of the guaranteed pick.
+                // what was invested; they take part in the guaranteed pick with weight 1.
                 if (IngredientWeights.IsAlways(line.Ingredient) || FullReturn.Contains(r.m_item.gameObject.name))
                 {
                     line.Always = true;
@@ -168,15 +168,16 @@ namespace MiviVan
                     line.Expected = line.Invested;
                     line.MaxAmount = line.Invested;
                     line.MinAmount = line.Invested;
-                    continue;
                 }
-
-                line.Weight = IngredientWeights.Get(line.Ingredient);
-                // Capped at Invested so a weight and roll product above 1 never shows more than
-                // was put in.
-                line.Expected = Math.Min(line.Invested, line.Invested * o.Roll * line.Weight);
-                line.MaxAmount = Math.Min(line.Invested, line.Invested * best * line.Weight);
-                line.MinAmount = Math.Min(line.Invested, line.Invested * low * line.Weight);
+                else
+                {
+                    line.Weight = IngredientWeights.Get(line.Ingredient);
+                    // Capped at Invested so a weight and roll product above 1 never shows more than
+                    // was put in.
+                    line.Expected = Math.Min(line.Invested, line.Invested * o.Roll * line.Weight);
+                    line.MaxAmount = Math.Min(line.Invested, line.Invested * best * line.Weight);
+                    line.MinAmount = Math.Min(line.Invested, line.Invested * low * line.Weight);
+                }
 
                 // Must match the pick rule in Compute, or the preview would mark a different
                 // ingredient as guaranteed.

@@ -150,7 +150,7 @@ public class SalvageTests : HostTest
     [Fact]
     public void Preview_shows_the_returns_and_what_the_craft_button_does()
     {
-        Start();
+        Start((".weights.txt", "DeerHide = always\n"));
         OpenSalvage();
         Select("AxeFlint");
         // Crafting 0, Salvaging 0: a best case of 0.20 and a low edge of 0.10 at weight 0.30.
@@ -164,6 +164,11 @@ public class SalvageTests : HostTest
         Select("Wood");
         Assert.False(Gui.m_recipeRequirementList[0].gameObject.activeSelf);
         Assert.Equal("<size=110%>Hold 1.5 seconds to scrap Wood. Nothing comes back.</size>", Gui.m_craftButton.GetComponent<UITooltip>().m_text);
+
+        // Beside an always-returned ingredient, which already returns at least one, nothing else is guaranteed.
+        Select("ArmorLeatherChest");
+        Assert.Equal(new[] { "Deer hide", "8", "<size=110%>Deer hide: 8</size>" }, Square(0));
+        Assert.Equal(new[] { "Leather scraps", "0 to 1", "<size=110%>Leather scraps: 0 to 1</size>" }, Square(1));
 
         // Leaving the tab gives the craft button back the game's own hover text.
         Click(Gui.m_tabCraft);
