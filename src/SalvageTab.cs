@@ -420,6 +420,13 @@ namespace MiviVan
                 SalvagingSkill.Factor(player),
                 new System.Random());
 
+            // Refused outright if the materials will not fit.
+            if (!SalvageHasRoom(player, up, outcome))
+            {
+                player.Message(MessageHud.MessageType.Center, "$inventory_full");
+                return;
+            }
+
             string salvagedName = Localization.instance.Localize(up.m_shared.m_name);
 
             // The item comes off before anything goes in, so its slot is free for the materials.
@@ -633,6 +640,36 @@ namespace MiviVan
             }
 
             return room >= needed;
+        }
+
+        // Slots for every material that partial stacks of the same material cannot take: the empty
+        // ones and the one the salvaged item frees.
+        internal static bool SalvageHasRoom(Player player, ItemDrop.ItemData item, SalvageOutcome outcome)
+        {
+            long slots = 0;
+            foreach (SalvageLine line in outcome.Lines)
+            {
+                GameObject p = ObjectDB.instance.GetItemPrefab(MetalScrapHook.Resolve(line.Ingredient));
+                ItemDrop d = p == null ? null : p.GetComponent<ItemDrop>();
+                if (line.Skipped != null || line.Amount <= 0 || d == null)
+                {
+                    continue;
+                }
+
+                int perStack = Math.Max(1, d.m_itemData.m_shared.m_maxStackSize);
+                long left = line.Amount;
+                foreach (ItemDrop.ItemData existing in player.GetInventory().GetAllItems())
+                {
+                    if (!ReferenceEquals(existing, item) && existing.m_shared.m_name == d.m_itemData.m_shared.m_name && existing.m_stack < perStack)
+                    {
+                        left -= perStack - existing.m_stack;
+                    }
+                }
+
+                slots += left > 0 ? (left + perStack - 1) / perStack : 0;
+            }
+
+            return slots <= player.GetInventory().GetEmptySlots() + 1;
         }
     }
 

@@ -179,7 +179,7 @@ public class SalvageTests : HostTest
     [Fact]
     public void Craft_button_salvages_the_item_when_the_bar_finishes()
     {
-        Start();
+        Start((".weights.txt", "DeerHide = always\nLeatherScraps = always\n"));
         OpenSalvage();
         Select("AxeFlint");
         Click(Gui.m_craftButton);
@@ -194,6 +194,20 @@ public class SalvageTests : HostTest
         Assert.Equal("+1 Flint", lines.Last());
         Assert.Equal(1f, World.Player.GetSkillLevel(SalvagingSkill.Type));
         Assert.DoesNotContain("AxeFlint", Entries().Select(e => e.prefab));
+
+        // A full bag: the tunic's slot holds one of its two materials, so nothing is taken apart.
+        while (Bag.GetEmptySlots() > 0) World.Give("Wood", 50);
+        World.Player.GetCurrentCraftingStation().m_extensions = 1;
+        Frames(1);
+        Craft("ArmorLeatherChest");
+        Assert.Equal("$inventory_full", Message);
+        Assert.Equal(1, Count("ArmorLeatherChest"));
+        Assert.Equal(0, Count("DeerHide"));
+        // A partial stack of deer hide takes its share, and the tunic's slot the leather scraps.
+        Bag.RemoveItem(Bag.GetItemAt(7, 3));
+        World.Give("DeerHide");
+        Craft("ArmorLeatherChest");
+        Assert.Equal((9, 3), (Count("DeerHide"), Count("LeatherScraps")));
     }
 
     [Fact]
