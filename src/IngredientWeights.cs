@@ -108,7 +108,7 @@ namespace MiviVan
         private static float DefaultFor(string prefab)
         {
             // Always-returned items read back as fully recoverable.
-            if (Array.IndexOf(AlwaysNames, prefab) >= 0) return 1.0f;
+            if (_always.Contains(prefab)) return 1.0f;
             float v;
             if (_defaults.TryGetValue(prefab, out v)) return v;
             foreach (string[] rule in PrefixRules)
