@@ -66,7 +66,7 @@ namespace MiviVan
 
         private static readonly HashSet<string> AllowedStations = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "piece_workbench",       // WorkbenchName
+            WorkbenchName,
             "forge",
             "blackforge",
             "piece_magetable",

@@ -559,7 +559,7 @@ namespace MiviVan
             }
 
             // Head mode works only at the workbench, whatever station the tab appears at.
-            if (CurrentStationName() != "piece_workbench")
+            if (CurrentStationName() != SalvageEngine.WorkbenchName)
             {
                 return;
             }

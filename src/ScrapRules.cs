@@ -323,7 +323,7 @@ namespace MiviVan
             {
                 // Head and log conversions are offered only at the basic workbench. Elsewhere such
                 // an item is hidden rather than falling back to scrap.
-                if (stationName != "piece_workbench")
+                if (stationName != SalvageEngine.WorkbenchName)
                 {
                     return EntryMode.None;
                 }

@@ -106,7 +106,7 @@ namespace MiviVan
         /// <summary>
         /// Sort checks this on every call, so installing or removing ExtraSlots needs no setting.
         /// </summary>
-        private static bool ExtraSlotsLoaded => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("shudnal.ExtraSlots");
+        private static bool ExtraSlotsLoaded => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(ExtraSlotsGuid);
 
         // ExtraSlots is read through its API by reflection, so no direct reference is needed.
         private const string ExtraSlotsGuid = "shudnal.ExtraSlots";
