@@ -521,7 +521,7 @@ namespace MiviVan
                     }
                 }
                 // A single change notification is raised after all positions are written.
-                if (ChangedM != null) ChangedM.Invoke(inv, new object[] { false, false });
+                ChangedNow(inv);
 
                 // Equipping happens only after the positions are final, and one failure does not
                 // stop the rest.
@@ -683,10 +683,8 @@ namespace MiviVan
             // Ammo order: highest total damage first.
             var ammoOrder = new Comparison<ItemDrop.ItemData>(delegate (ItemDrop.ItemData a, ItemDrop.ItemData b)
             {
-                HitData.DamageTypes da = a.GetDamage();
-                HitData.DamageTypes db = b.GetDamage();
-                float va = da.GetTotalDamage();
-                float vb = db.GetTotalDamage();
+                float va = a.GetDamage().GetTotalDamage();
+                float vb = b.GetDamage().GetTotalDamage();
                 return vb.CompareTo(va);
             });
             var usedAmmo = new HashSet<string>();
@@ -964,7 +962,7 @@ namespace MiviVan
             if (gui.m_container.parent as RectTransform == null) { _mirrored = true; return; }
             // Rects are zero until Unity has laid out the UI, so the layout waits for a later
             // frame.
-            if (_playerBtn.rect.width < 1f || _playerWindow.rect.width < 1f || gui.m_container.rect.width < 1f) return; // not laid out yet
+            if (_playerBtn.rect.width < 1f || _playerWindow.rect.width < 1f || gui.m_container.rect.width < 1f) return;
             try
             {
                 Vector3[] pc = new Vector3[4];
@@ -1004,7 +1002,7 @@ namespace MiviVan
             {
                 // Marked done even on failure, so the error is logged once rather than every
                 // frame.
-                _mirrored = true; // don't retry every frame
+                _mirrored = true;
                 Plugin.Log.LogWarning("Container button layout failed: " + e.Message);
             }
         }
@@ -1045,19 +1043,16 @@ namespace MiviVan
             _playerWindow = null; _swapBtn = null; _dropBtn = null; _chestBtn = null; _playerBtn = null; _stackRt = null; _takeRt = null;
             RectTransform sRt = (RectTransform)gui.m_stackAllButton.transform;
             _takeRt = gui.m_takeAllButton == null ? null : (RectTransform)gui.m_takeAllButton.transform;
-            _stackRt = (RectTransform)gui.m_stackAllButton.transform;
+            _stackRt = sRt;
             // Falls back to 32 when Stack all has not been laid out yet.
             float h = sRt.rect.height > 1f ? sRt.rect.height : 32f;
             Vector2 offset = new Vector2(ButtonOffsetX.Value, ButtonOffsetY.Value);
-
-            Vector2 playerSize = sRt.sizeDelta; // overridden just below if there is a panel
 
             // The player panel: under the armour panel.
             RectTransform panel = gui.m_armor == null ? null : gui.m_armor.transform.parent as RectTransform;
             if (panel != null && panel.parent != null)
             {
-                playerSize = new Vector2(panel.sizeDelta.x, h);
-                _playerBtn = PlaceUnder(CloneButton(gui, Run), panel, playerSize, offset);
+                _playerBtn = PlaceUnder(CloneButton(gui, Run), panel, new Vector2(panel.sizeDelta.x, h), offset);
                 _playerWindow = gui.m_player;
                 Plugin.Log.LogInfo("Sort button placed under " + panel.name + " (parent " + panel.parent.name + ").");
             }
