@@ -125,7 +125,7 @@ namespace MiviVan
             // For example, an amount of 12 on a stack of 5 gives 5; without the counter the whole
             // stack is used.
             return UsesCounter(mode, item)
-                ? UnityEngine.Mathf.Clamp(MultiCraftBridge.Amount, 1, stack) : stack;
+                ? Mathf.Clamp(MultiCraftBridge.Amount, 1, stack) : stack;
         }
 
         // Keeps the multi-craft mod's amount within the selected stack, and its
@@ -400,40 +400,38 @@ namespace MiviVan
             Player player = Player.m_localPlayer;
             Traverse tr = Traverse.Create(gui);
 
-            ItemDrop.ItemData up = tr.Field("m_craftUpgradeItem").GetValue<ItemDrop.ItemData>();
+            ItemDrop.ItemData item = tr.Field("m_craftUpgradeItem").GetValue<ItemDrop.ItemData>();
             Recipe recipe = tr.Field("m_craftRecipe").GetValue<Recipe>();
 
             // The item must still be in the inventory and still allowed here; the selection may
             // have changed during the craft timer.
-            if (player == null || up == null || recipe == null ||
-                !player.GetInventory().ContainsItem(up) || !CanNow(recipe, up))
+            if (player == null || item == null || recipe == null ||
+                !player.GetInventory().ContainsItem(item) || !CanNow(recipe, item))
             {
                 return;
             }
 
-            float craftingFactor = player.GetSkillFactor(Skills.SkillType.Crafting);
-
             SalvageOutcome outcome = SalvageEngine.Compute(
                 recipe,
-                up.m_quality,
-                craftingFactor,
+                item.m_quality,
+                player.GetSkillFactor(Skills.SkillType.Crafting),
                 SalvagingSkill.Factor(player),
                 new System.Random());
 
             // Refused outright if the materials will not fit.
-            if (!SalvageHasRoom(player, up, outcome))
+            if (!SalvageHasRoom(player, item, outcome))
             {
                 player.Message(MessageHud.MessageType.Center, "$inventory_full");
                 return;
             }
 
-            string salvagedName = Localization.instance.Localize(up.m_shared.m_name);
+            string salvagedName = Localization.instance.Localize(item.m_shared.m_name);
 
             // The item comes off before anything goes in, so its slot is free for the materials.
-            player.UnequipItem(up);
-            player.GetInventory().RemoveItem(up);
+            player.UnequipItem(item);
+            player.GetInventory().RemoveItem(item);
 
-            System.Text.StringBuilder msg = new System.Text.StringBuilder();
+            StringBuilder msg = new StringBuilder();
             foreach (SalvageLine line in outcome.Lines)
             {
                 // Skipped lines and amounts of zero add nothing and show nothing.
@@ -454,7 +452,7 @@ namespace MiviVan
                 msg.Append("\n+" + line.Amount + " ").Append(Localization.instance.Localize(shown));
             }
 
-            player.Message(MessageHud.MessageType.Center, "Salvaged " + salvagedName + "\n" + Sayings.For(up) + (msg.Length > 0 ? msg.ToString() : "\nnothing came back"));
+            player.Message(MessageHud.MessageType.Center, "Salvaged " + salvagedName + "\n" + Sayings.For(item) + (msg.Length > 0 ? msg.ToString() : "\nnothing came back"));
 
             // The skill gain happens after the items are handed over, and even when nothing came
             // back.
@@ -474,31 +472,31 @@ namespace MiviVan
         internal static void DoFinished(InventoryGui gui)
         {
             Traverse tr = Traverse.Create(gui);
-            ItemDrop.ItemData up = tr.Field("m_craftUpgradeItem").GetValue<ItemDrop.ItemData>();
+            ItemDrop.ItemData item = tr.Field("m_craftUpgradeItem").GetValue<ItemDrop.ItemData>();
             Recipe recipe = tr.Field("m_craftRecipe").GetValue<Recipe>();
             // Holding is read and then cleared first, so every finished bar ends the hold even
             // when the checks below return early.
             bool held = Holding;
             Holding = false;
 
-            if (up == null || recipe == null)
+            if (item == null || recipe == null)
             {
                 return;
             }
 
-            EntryMode mode = ScrapRules.ModeOfRecipe(recipe, up);
+            EntryMode mode = ScrapRules.ModeOfRecipe(recipe, item);
             if (mode == EntryMode.Scrap)
             {
                 // A Scrap finish with no hold behind it does nothing, so a plain click cannot
                 // scrap.
                 if (held)
                 {
-                    DoScrap(gui, recipe, up);
+                    DoScrap(gui, recipe, item);
                 }
             }
             else if (mode == EntryMode.Head)
             {
-                DoHead(gui, recipe, up);
+                DoHead(gui, recipe, item);
             }
             else
             {
